@@ -28,9 +28,6 @@ namespace TimetableApp.Services
         /// </summary>
         public static void ExportToExcel(string filePath, List<TimetableEntry> entries, List<ClassSection> classSections, List<TimeSlot> timeSlots, List<CreditHourCalculation> creditHours = null, string schoolName = "Primary & Middle School", string academicYear = "2019 ዓ.ም")
         {
-            // EPPlus needs a license context set before a package is used; this static setting
-            // applies to the whole process, not just this package.
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
             // The using block disposes the package after saving, and also when an exception is
             // thrown.
             using (var package = new ExcelPackage())

@@ -471,7 +471,7 @@ namespace TimetableApp.ViewModels
                 StatusMessage = "Loading authentic 2019 E.C. curriculum and teacher allocation...";
 
                 var seeder = new TimetableApp.Services.MockDataSeeder(_databaseService);
-                await seeder.SeedMockDataAsync(forceReseed: true);
+                await seeder.SeedMockDataAsync(forceReset: true);
 
                 await RefreshDataListsAsync();
                 // GenerateTimetableAsync handles its own failures. The message below therefore
@@ -873,7 +873,7 @@ namespace TimetableApp.ViewModels
         {
             try
             {
-                await _databaseService.SaveSchoolProfileAsync(CurrentSchoolProfile, isConfigured: true);
+                await _databaseService.SaveSchoolProfileAsync(CurrentSchoolProfile, markConfigured: true);
 
                 // The profile object was edited in place through bindings, so its setter never
                 // ran. The header, footer and profile notifications must be raised by hand here.

@@ -39,7 +39,7 @@ public partial class LicenseManagementWindow : Window
         string id = _entitlementService.LicenseId;
         string type = _entitlementService.LicenseType;
         DateTime? expiry = _entitlementService.ExpirationDate;
-        LicenseStatus status = _entitlementService.Status;
+        LicenseVerificationStatus status = _entitlementService.Status;
 
         // Blank or whitespace values fall back to fixed placeholder text; for example, an id of
         // "A1" is shown as "License ID: A1".
