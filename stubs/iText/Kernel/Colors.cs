@@ -1,0 +1,29 @@
+/*
+ * Stand-in for iText's iText.Kernel.Colors, written for this project because no iText package is
+ * served here: RGB colours as 0–255 components, the form PdfPig draws with.
+ */
+namespace iText.Kernel.Colors;
+
+public class Color
+{
+    internal byte R { get; }
+    internal byte G { get; }
+    internal byte B { get; }
+
+    protected Color(int r, int g, int b)
+    {
+        R = (byte)Math.Clamp(r, 0, 255);
+        G = (byte)Math.Clamp(g, 0, 255);
+        B = (byte)Math.Clamp(b, 0, 255);
+    }
+}
+
+public class DeviceRgb : Color
+{
+    public DeviceRgb(int r, int g, int b) : base(r, g, b) { }
+}
+
+public static class ColorConstants
+{
+    public static readonly Color WHITE = new DeviceRgb(255, 255, 255);
+}
