@@ -36,7 +36,7 @@ namespace TimetableApp.Services
     /// </summary>
     public static class UpdateCheckerService
     {
-        private const string GitHubApiLatestRelease = "https://api.github.com/repos/example-owner/class-time-managemet-system/releases/latest";
+        private static string GitHubApiLatestRelease => Environment.GetEnvironmentVariable("TIMETABLE_UPDATE_URL") ?? "https://api.github.com/repos/example-owner/class-time-managemet-system/releases/latest";
         private const string FallbackReleasePage = "https://github.com/example-owner/class-time-managemet-system/releases";
 
         /// <summary>
