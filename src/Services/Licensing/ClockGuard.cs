@@ -79,7 +79,7 @@ namespace TimetableApp.Services.Licensing
                 // A 24-hour margin applies. With a stored time of 12:00, a check at 13:00 the
                 // previous day (23 hours earlier) passes and changes nothing, while 11:00 the
                 // previous day (25 hours earlier) fails.
-                if (val != null && DateTime.TryParse(val.ToString(), out var lastActive))
+                if (val != null && DateTime.TryParse(val.ToString(), null, System.Globalization.DateTimeStyles.RoundtripKind, out var lastActive))
                 {
                     // Allow 24h safety margins (to cross timezone boundaries and EAT boundaries)
                     if (currentUtc < lastActive.AddHours(-24))
