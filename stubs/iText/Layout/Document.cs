@@ -20,7 +20,7 @@ namespace iText.Layout;
 public class Document : IDisposable
 {
     /// <summary>
-    /// A line is 1.2 times its largest font size high.
+    /// A line is 1.2 times its largest font size high; an empty line takes its paragraph's size.
     /// </summary>
     private const float Leading = 1.2f;
 
@@ -41,7 +41,7 @@ public class Document : IDisposable
         public TextAlignment Alignment { get; init; }
         public float BaseSize { get; init; }
         public float Width => Pieces.Sum(p => p.Width);
-        public float Height => Math.Max(BaseSize, Pieces.Count > 0 ? Pieces.Max(p => p.Size) : 0) * Leading;
+        public float Height => (Pieces.Count > 0 ? Pieces.Max(p => p.Size) : BaseSize) * Leading;
     }
 
     public Document(PdfDocument pdfDoc) => _pdf = pdfDoc;
