@@ -14,7 +14,7 @@ public class PageSize
     internal float Width { get; }
     internal float Height { get; }
 
-    public PageSize(float width, float height)
+    private PageSize(float width, float height)
     {
         Width = width;
         Height = height;

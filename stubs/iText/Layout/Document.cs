@@ -142,12 +142,7 @@ public class Document : IDisposable
             float inner = width - 2 * cell.Padding;
             var lines = cell.Paragraphs.SelectMany(p => BreakLines(p, cell.Alignment, inner)).ToList();
             float free = height - 2 * cell.Padding - lines.Sum(l => l.Height);
-            float lineTop = _y - cell.Padding - cell.VerticalAlignment switch
-            {
-                VerticalAlignment.MIDDLE => free / 2,
-                VerticalAlignment.BOTTOM => free,
-                _ => 0
-            };
+            float lineTop = _y - cell.Padding - (cell.VerticalAlignment == VerticalAlignment.MIDDLE ? free / 2 : 0);
             foreach (var line in lines)
             {
                 DrawLine(line, x + cell.Padding, inner, lineTop);

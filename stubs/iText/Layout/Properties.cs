@@ -23,4 +23,4 @@ public class UnitValue
 
 public enum TextAlignment { LEFT, CENTER, RIGHT }
 
-public enum VerticalAlignment { TOP, MIDDLE, BOTTOM }
+public enum VerticalAlignment { TOP, MIDDLE }
