@@ -12,9 +12,9 @@ public class Color
 
     protected Color(int r, int g, int b)
     {
-        R = (byte)Math.Clamp(r, 0, 255);
-        G = (byte)Math.Clamp(g, 0, 255);
-        B = (byte)Math.Clamp(b, 0, 255);
+        R = (byte)r;
+        G = (byte)g;
+        B = (byte)b;
     }
 }
 

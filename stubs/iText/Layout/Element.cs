@@ -20,7 +20,7 @@ public class Text
     /// <summary>
     /// A "\n" inside the text starts a new line.
     /// </summary>
-    public Text(string text) => Content = text ?? "";
+    public Text(string text) => Content = text;
 
     public Text SetFontSize(float size) { FontSize = size; return this; }
     public Text SetBold() { Bold = true; return this; }
