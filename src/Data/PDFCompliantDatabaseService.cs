@@ -369,15 +369,25 @@ namespace TimetableApp.Data
         }
 
         /// <summary>
-        /// Removes only the Teachers row with this Id; an Id with no matching row changes nothing.
+        /// Removes this teacher's TimetableEntries rows and then the Teachers row with this Id, in
+        /// one transaction; an Id with no matching row changes nothing.
         /// </summary>
         public async Task DeleteTeacherAsync(int teacherId)
         {
             using var connection = new SqliteConnection(_connectionString);
             await connection.OpenAsync();
-            using var command = new SqliteCommand("DELETE FROM Teachers WHERE Id = @id", connection);
+
+            using var transaction = connection.BeginTransaction();
+
+            using var delEntriesCmd = new SqliteCommand("DELETE FROM TimetableEntries WHERE TeacherId = @id", connection, transaction);
+            delEntriesCmd.Parameters.AddWithValue("@id", teacherId);
+            await delEntriesCmd.ExecuteNonQueryAsync();
+
+            using var command = new SqliteCommand("DELETE FROM Teachers WHERE Id = @id", connection, transaction);
             command.Parameters.AddWithValue("@id", teacherId);
             await command.ExecuteNonQueryAsync();
+
+            await transaction.CommitAsync();
         }
 
         // ==================== SUBJECT OPERATIONS ====================

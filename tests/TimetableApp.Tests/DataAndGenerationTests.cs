@@ -95,9 +95,9 @@ public class DataAndGenerationTests
     }
 
     [Fact]
-    public async Task Teachers_save_by_id_take_over_an_existing_code_and_delete()
+    public async Task Teachers_save_by_id_take_over_an_existing_code_and_delete_with_their_periods()
     {
-        await new MockDataSeeder(_db).SeedMockDataAsync(true);
+        await _db.SaveTimetableEntriesBulkAsync((await TestSchool.SeedAndGenerateAsync(_db)).Timetable, 2019);
         var teacher = (await _db.GetTeachersAsync()).First();
         teacher.Name = "Director Updated Name";
         teacher.MaxCreditHours = 25;
@@ -110,8 +110,12 @@ public class DataAndGenerationTests
         Assert.Equal(teacher.Id, sameCode.Id);
         Assert.Equal("Replacement", (await _db.GetTeachersAsync()).Single(t => t.Id == teacher.Id).Name);
 
+        var before = await _db.GetTimetableEntriesAsync(2019);
+        Assert.Contains(before, e => e.TeacherId == teacher.Id);
         await _db.DeleteTeacherAsync(teacher.Id);
         Assert.DoesNotContain(await _db.GetTeachersAsync(), t => t.Id == teacher.Id);
+        var left = await _db.GetTimetableEntriesAsync(2019);
+        Assert.Equal(before.Count(e => e.TeacherId != teacher.Id), left.Count);
     }
 
     [Fact]
