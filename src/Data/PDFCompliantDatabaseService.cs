@@ -773,8 +773,6 @@ namespace TimetableApp.Data
             var pOverride = insertCmd.Parameters.Add("@override", SqliteType.Integer);
 
             pYear.Value = academicYear;
-            // IsManualOverride is always written as 0, whatever the entries carry.
-            pOverride.Value = 0;
 
             foreach (var entry in entries)
             {
@@ -782,6 +780,7 @@ namespace TimetableApp.Data
                 pSubject.Value = entry.SubjectId;
                 pClass.Value = entry.ClassSectionId;
                 pSlot.Value = entry.TimeSlotId;
+                pOverride.Value = entry.IsManualOverride ? 1 : 0;
 
                 await insertCmd.ExecuteNonQueryAsync();
             }

@@ -22,9 +22,11 @@ public class DataAndGenerationTests
         Assert.DoesNotContain(result.Timetable, e => core.Contains(e.SubjectName) && result.Timetable.Any(n =>
             n.ClassSectionId == e.ClassSectionId && n.Day == e.Day && n.Period == e.Period + 1 && n.SubjectName == e.SubjectName));
 
+        result.Timetable[0].IsManualOverride = true;
         await _db.SaveTimetableEntriesBulkAsync(result.Timetable, 2019);
         var saved = await _db.GetTimetableEntriesAsync(2019);
         Assert.Equal(630, saved.Count);
+        Assert.Equal(result.Timetable[0].TimeSlotId, saved.Single(e => e.IsManualOverride && e.ClassSectionId == result.Timetable[0].ClassSectionId).TimeSlotId);
         foreach (var entry in result.Timetable.Take(20))
         {
             var back = saved.Single(e => e.ClassSectionId == entry.ClassSectionId && e.Day == entry.Day && e.Period == entry.Period);
