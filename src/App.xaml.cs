@@ -280,9 +280,7 @@ namespace TimetableApp
                 return;
             }
 
-            // The substring test matches any argument containing verify, not only
-            // --verify-all-fields.
-            if (System.Linq.Enumerable.Contains(e.Args, "--verify-all-fields") || System.Linq.Enumerable.Any(Environment.GetCommandLineArgs(), a => a.Contains("verify")))
+            if (System.Linq.Enumerable.Contains(e.Args, "--verify-all-fields") || System.Linq.Enumerable.Any(Environment.GetCommandLineArgs(), a => a.Contains("verify-all-fields")))
             {
                 // The report goes to two files, one beside the executable and one at a fixed path.
                 // Both are deleted first so each run starts a fresh report rather than appending
@@ -462,7 +460,8 @@ namespace TimetableApp
             }
 
             // Normal start-up runs the licence refresh, the seeding and window creation strictly
-            // in that order; a failure at any step skips the rest and is shown in a message box.
+            // in that order; a failure at any step skips the rest, is shown in a message box and
+            // then ends the application.
             try
             {
                 // Verify license on startup
@@ -485,6 +484,7 @@ namespace TimetableApp
             catch (Exception ex)
             {
                 MessageBox.Show($"Error: {ex.Message}", "Error");
+                Shutdown(1);
             }
         }
     }
