@@ -238,7 +238,7 @@ namespace TimetableApp.ViewModels
         public int TotalScheduled { get => _totalScheduled; set { _totalScheduled = value; OnPropertyChanged(); } }
 
         private int _totalConflicts;
-        public int TotalConflicts { get => _totalConflicts; set { _totalConflicts = value; OnPropertyChanged(); } }
+        public int TotalConflicts { get => _totalConflicts; set { _totalConflicts = value; OnPropertyChanged(); OnPropertyChanged(nameof(HasZeroConflicts)); } }
 
         private string _statusMessage = "Ready. Click 'Generate Timetable' or 'Seed 2019 E.C. Data'.";
         public string StatusMessage { get => _statusMessage; set { _statusMessage = value; OnPropertyChanged(); } }
@@ -287,15 +287,13 @@ namespace TimetableApp.ViewModels
         }
 
         /// <summary>
-        /// These values are computed on read and are announced only from RefreshDataListsAsync.
-        /// Adding or removing items elsewhere does not notify bindings of them.
+        /// These values are computed on read and are announced whenever their collection changes.
         /// </summary>
         public int TotalTeachersCount => Teachers.Count;
         public int TotalClassSectionsCount => ClassSections.Count;
         public int TotalSubjectsCount => Subjects.Count;
         /// <summary>
-        /// TotalConflicts does not raise this property. It is re-announced only in
-        /// RefreshDataListsAsync.
+        /// Re-announced whenever TotalConflicts is set.
         /// </summary>
         public bool HasZeroConflicts => TotalConflicts == 0;
 
@@ -323,7 +321,7 @@ namespace TimetableApp.ViewModels
         public ICommand ExportPdfCommand { get; }
 
         /// <summary>
-        /// Creates the services, subscribes to license changes, builds all commands, and then
+        /// Creates the services, subscribes to license and list changes, builds all commands, and then
         /// starts the data load without waiting for it. The constructor returns before any data is
         /// present.
         /// </summary>
@@ -377,6 +375,10 @@ namespace TimetableApp.ViewModels
             SaveSchoolProfileCommand = new RelayCommand(async () => await SaveSchoolProfileAsync());
             CheckForUpdatesCommand = new RelayCommand(async () => await CheckForUpdatesAsync());
 
+            Teachers.CollectionChanged += (s, e) => OnPropertyChanged(nameof(TotalTeachersCount));
+            ClassSections.CollectionChanged += (s, e) => OnPropertyChanged(nameof(TotalClassSectionsCount));
+            Subjects.CollectionChanged += (s, e) => OnPropertyChanged(nameof(TotalSubjectsCount));
+
             // The load is fired and forgotten because a constructor cannot await. Bindings fill in
             // as each awaited step completes.
             LoadInitialData();
@@ -412,7 +414,8 @@ namespace TimetableApp.ViewModels
                 OnPropertyChanged(nameof(SystemHeaderText));
                 await RefreshDataListsAsync();
 
-                // Loads the saved entries for year 2019. When none exist, the collection and the
+                // Loads the saved entries for year 2019 and rebuilds the grids and the selected
+                // teacher and class schedules from them. When none exist, the collection and the
                 // grids stay empty until a timetable is generated. TeacherCreditHours is not
                 // rebuilt here.
                 var entries = await _databaseService.GetTimetableEntriesAsync(2019);
@@ -422,6 +425,8 @@ namespace TimetableApp.ViewModels
                     foreach (var e in entries) TimetableEntries.Add(e);
                     TotalScheduled = entries.Count;
                     BuildDataTables();
+                    UpdateTeacherScheduleView();
+                    UpdateClassScheduleView();
                 }
             }
             catch (Exception ex)
@@ -433,8 +438,8 @@ namespace TimetableApp.ViewModels
         /// <summary>
         /// Each list is cleared and refilled from the database. Subjects are filled before
         /// EditingTeacher is defaulted, so the assignment rows built by its setter use the fresh
-        /// subjects. Selections are defaulted to the first item only when they are null, so an
-        /// existing selection is left as it is.
+        /// subjects. Selections are set to the first item of the refilled lists, so none is left
+        /// holding an object from before the refresh.
         /// </summary>
         private async Task RefreshDataListsAsync()
         {
@@ -447,11 +452,11 @@ namespace TimetableApp.ViewModels
             ClassSections.Clear();
             foreach (var c in await _databaseService.GetClassSectionsAsync()) ClassSections.Add(c);
 
-            if (Teachers.Any() && SelectedTeacher == null) SelectedTeacher = Teachers.First();
-            if (Teachers.Any() && EditingTeacher == null) EditingTeacher = Teachers.First();
-            if (ClassSections.Any() && SelectedClassSection == null) SelectedClassSection = ClassSections.First();
-            if (ClassSections.Any() && EditingClassSection == null) EditingClassSection = ClassSections.First();
-            if (Subjects.Any() && EditingSubject == null) EditingSubject = Subjects.First();
+            if (Teachers.Any()) SelectedTeacher = Teachers.First();
+            if (Teachers.Any()) EditingTeacher = Teachers.First();
+            if (ClassSections.Any()) SelectedClassSection = ClassSections.First();
+            if (ClassSections.Any()) EditingClassSection = ClassSections.First();
+            if (Subjects.Any()) EditingSubject = Subjects.First();
 
             OnPropertyChanged(nameof(TotalTeachersCount));
             OnPropertyChanged(nameof(TotalClassSectionsCount));
@@ -475,10 +480,10 @@ namespace TimetableApp.ViewModels
 
                 await RefreshDataListsAsync();
                 // GenerateTimetableAsync handles its own failures. The message below therefore
-                // replaces whatever status generation left behind, even a failure notice.
+                // keeps the status generation left behind, a failure notice included.
                 await GenerateTimetableAsync();
 
-                StatusMessage = "2019 E.C. School Data successfully loaded and Timetable generated.";
+                StatusMessage = "2019 E.C. School Data successfully loaded. " + StatusMessage;
             }
             catch (Exception ex)
             {
@@ -976,12 +981,12 @@ namespace TimetableApp.ViewModels
         }
 
         /// <summary>
-        /// The code is the list count plus one, padded to two digits. With 4 teachers it becomes
-        /// "05", and with 9 teachers it becomes "10".
+        /// The code is the highest numeric code in the list plus one, padded to two digits. With
+        /// codes up to "04" it becomes "05", and with codes up to "09" it becomes "10".
         /// </summary>
-        private void AddTeacher()
+        private async void AddTeacher()
         {
-            var nextCode = (Teachers.Count + 1).ToString("D2");
+            var nextCode = (Teachers.Select(t => int.TryParse(t.TeacherCode, out var num) ? num : 0).DefaultIfEmpty().Max() + 1).ToString("D2");
             var teacher = new Teacher
             {
                 Name = "New Teacher",
@@ -991,12 +996,18 @@ namespace TimetableApp.ViewModels
 
             Teachers.Add(teacher);
 
-            // The save runs on a thread-pool task that is not awaited. The teacher appears in the
-            // list before its row is written, and nothing here observes the outcome of the save.
-            Task.Run(async () =>
+            // The teacher appears in the list before its row is written; a failed save takes it
+            // off the list again and is reported.
+            try
             {
                 await _databaseService.SaveTeacherAsync(teacher);
-            });
+            }
+            catch (Exception ex)
+            {
+                Teachers.Remove(teacher);
+                StatusMessage = "Error adding teacher: " + ex.Message;
+                MessageBox.Show("Error adding teacher: " + ex.Message, "Error");
+            }
         }
         /// <summary>
         /// The name is the grade followed by the trimmed, upper-cased letter. For example, grade 7
