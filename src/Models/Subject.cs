@@ -55,8 +55,8 @@ namespace TimetableApp.Models
         {
             get
             {
-                // A null or empty list, or one with eight or more grades, displays as "1-8".
-                if (ApplicableGrades == null || !ApplicableGrades.Any() || ApplicableGrades.Count >= 8)
+                // A null or empty list displays as "1-8".
+                if (ApplicableGrades == null || !ApplicableGrades.Any())
                     return "1-8";
                 
                 var sorted = ApplicableGrades.OrderBy(g => g).ToList();
@@ -91,7 +91,7 @@ namespace TimetableApp.Models
             var parts = input.Split(new[] { ',', ';', ' ', '፣' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (var p in parts)
             {
-                var cleaned = p.Trim().ToLowerInvariant().Replace("grade", "").Replace("grades", "").Trim();
+                var cleaned = p.Trim().ToLowerInvariant().Replace("grades", "").Replace("grade", "").Trim();
                 if (cleaned.Contains('-'))
                 {
                     var range = cleaned.Split('-');

@@ -291,7 +291,7 @@ namespace TimetableApp.Services
                 new() {
                     TeacherCode="16", Name="Sample Teacher 16", MaxCreditHours=28,
                     SubjectIds = new List<int>{ sportId },
-                    AssignedClasses = new List<string>{ "2B","3A","3B","3C","4A","4B","5A","5B","6A","6B","7A","8A" },
+                    AssignedClasses = new List<string>{ "2B","3A","3B","3C","3D","3E","4A","4B","5A","5B","6A","6B","7A","8A" },
                     SubjectClassMap = new Dictionary<int,List<string>> {
                         { sportId, new List<string>{ "2B","3A","3B","3C","3D","3E","4A","4B","5A","5B","6A","6B","7A","8A" } }
                     }
@@ -311,7 +311,7 @@ namespace TimetableApp.Services
                 new() {
                     TeacherCode="18", Name="Sample Teacher 18", MaxCreditHours=22,
                     SubjectIds = new List<int>{ aoId, sportId },
-                    AssignedClasses = new List<string>{ "1A","1B","2A","2B","2C" },
+                    AssignedClasses = new List<string>{ "1A","1B","2A","2B","2C","3D","3E" },
                     SubjectClassMap = new Dictionary<int,List<string>> {
                         { aoId, new List<string>{ "1A","1B","2A","2B","2C","3D","3E" } },
                         { sportId, new List<string>{ "1A","1B","2A","2C" } }

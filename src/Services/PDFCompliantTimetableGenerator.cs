@@ -333,7 +333,7 @@ namespace TimetableApp.Services
                         Grade = section.Grade,
                         SubjectId = filler.Id,
                         SubjectName = filler.Name,
-                        SubjectShortName = filler.ShortName ?? filler.Name,
+                        SubjectShortName = string.IsNullOrEmpty(filler.ShortName) ? filler.Name : filler.ShortName,
                         TeacherId = teacher.Id,
                         TeacherCode = teacher.TeacherCode,
                         TeacherName = teacher.Name

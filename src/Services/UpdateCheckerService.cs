@@ -149,13 +149,14 @@ namespace TimetableApp.Services
         /// </summary>
         private static bool IsNewerVersion(string current, string remote)
         {
-            // If both strings parse as System.Version, they compare part by part as numbers. If
-            // either fails, for example "2.0-rc1", an ordinal case-insensitive string compare
-            // decides, so "2.0-rc1" beats "1.9.0" on its first character.
+            // A suffix after '-' or '+' on the remote tag is set aside, so "2.0-rc1" compares as
+            // 2.0 and a prerelease of the current version is not newer. If both strings then parse
+            // as System.Version, they compare part by part as numbers; if either fails, an ordinal
+            // case-insensitive string compare decides.
             if (string.IsNullOrWhiteSpace(remote)) return false;
 
             // Try parsing as standard semantic versions/decimal versions
-            if (Version.TryParse(current, out var curVer) && Version.TryParse(remote, out var remVer))
+            if (Version.TryParse(current, out var curVer) && Version.TryParse(remote.Split('-', '+')[0], out var remVer))
             {
                 // Numeric comparison makes "1.10.0" newer than "1.9.0", which a plain string
                 // compare would rank the other way.

@@ -21,7 +21,7 @@ public class SubjectRulesTests
     {
         Assert.Equal("3-5", new Subject { ApplicableGrades = new List<int> { 5, 3, 4 } }.ApplicableGradesDisplay);
         Assert.Equal("1, 3", new Subject { ApplicableGrades = new List<int> { 3, 1 } }.ApplicableGradesDisplay);
-        Assert.Equal("1-8", new Subject { ApplicableGrades = new List<int> { 2, 3, 4, 5, 6, 7, 8, 9 } }.ApplicableGradesDisplay);
+        Assert.Equal("1-8", new Subject { ApplicableGrades = new List<int> { 1, 2, 3, 4, 5, 6, 7, 8 } }.ApplicableGradesDisplay);
     }
 
     [Fact]
