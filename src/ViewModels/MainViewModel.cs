@@ -321,9 +321,9 @@ namespace TimetableApp.ViewModels
         public ICommand ExportPdfCommand { get; }
 
         /// <summary>
-        /// Creates the services, subscribes to license and list changes, builds all commands, and then
-        /// starts the data load without waiting for it. The constructor returns before any data is
-        /// present.
+        /// Creates the services, subscribes to license and list changes, builds all commands, and
+        /// then starts the data load without waiting for it. The constructor returns before any
+        /// data is present.
         /// </summary>
         public MainViewModel()
         {
