@@ -49,11 +49,11 @@ namespace TimetableApp.Services
                 }
 
                 // Master timetable with all class sections
-                var grade9_10 = classSections.OrderBy(c => c.Grade).ThenBy(c => c.Section).ToList();
-                // grade9_10 holds every section, ordered by grade and then section. Worksheet
+                var allSections = classSections.OrderBy(c => c.Grade).ThenBy(c => c.Section).ToList();
+                // allSections holds every section, ordered by grade and then section. Worksheet
                 // names must be unique within a package, so the three sheet names passed here must
                 // stay distinct.
-                CreateTimetableWorksheet(package, "Master Timetable", grade9_10, entries, timeSlots, $"የ{academicYear} ጠቅላላ የክፍለ ጊዜ ሰንጠረዥ - {schoolName} (Master)");
+                CreateTimetableWorksheet(package, "Master Timetable", allSections, entries, timeSlots, $"የ{academicYear} ጠቅላላ የክፍለ ጊዜ ሰንጠረዥ - {schoolName} (Master)");
 
                 // 2. Create teacher loads
                 if (creditHours != null && creditHours.Any())
@@ -198,10 +198,9 @@ namespace TimetableApp.Services
                     int col = 4;
                     foreach (var sec in sections)
                     {
-                        TimetableEntry entry;
                         // A section with no entry for this slot leaves both of its cells empty,
                         // but col still moves by two, so the following sections stay aligned.
-                        if (entryLookup.TryGetValue(new { ClassSectionId = sec.Id, Day = d, Period = p }, out entry))
+                        if (entryLookup.TryGetValue(new { ClassSectionId = sec.Id, Day = d, Period = p }, out var entry))
                         {
                             worksheet.Cells[currentRow, col].Value = entry.SubjectShortName;
                             worksheet.Cells[currentRow, col].Style.HorizontalAlignment = ExcelHorizontalAlignment.Center;

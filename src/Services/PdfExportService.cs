@@ -172,12 +172,12 @@ namespace TimetableApp.Services
                         // beneath it.
                         if (lookup.TryGetValue((sec.Id, d, p), out var entry))
                         {
-                            var p_content = new Paragraph();
-                            p_content.Add(new Text(entry.SubjectShortName).SetFontSize(7.5f).SetBold().SetFontColor(darkText));
+                            var cellParagraph = new Paragraph();
+                            cellParagraph.Add(new Text(entry.SubjectShortName).SetFontSize(7.5f).SetBold().SetFontColor(darkText));
                             // The leading newline puts the teacher code on a second line inside
                             // the same paragraph.
-                            p_content.Add(new Text("\n" + entry.TeacherCode).SetFontSize(6.5f).SetFontColor(primaryBlue));
-                            cell.Add(p_content);
+                            cellParagraph.Add(new Text("\n" + entry.TeacherCode).SetFontSize(6.5f).SetFontColor(primaryBlue));
+                            cell.Add(cellParagraph);
                             cell.SetTextAlignment(TextAlignment.CENTER);
                         }
                         else

@@ -954,7 +954,7 @@ namespace TimetableApp.ViewModels
                 int actualClasses = teacherEntries.Select(e => e.ClassSectionId).Distinct().Count();
                 // Integer division. For example, 11 periods across 2 classes gives 5 hours per
                 // class.
-                int act = actualClasses > 0 ? totalActual / actualClasses : 0;
+                int hoursPerClass = actualClasses > 0 ? totalActual / actualClasses : 0;
 
                 // First groups the entries by subject and class to count periods per class. It
                 // then groups those counts by subject and period count. For example, Maths 4
@@ -969,7 +969,7 @@ namespace TimetableApp.ViewModels
 
                 ch.IsManualOverride = false;
                 ch.NumberOfClasses = actualClasses;
-                ch.HoursPerClass = act;
+                ch.HoursPerClass = hoursPerClass;
                 ch.TotalCreditHours = totalActual;
                 // Free periods are counted out of 35, which is the 5 days times 7 periods used
                 // throughout. The result is clamped at zero, so a teacher with 36 periods gets 0
@@ -1422,10 +1422,10 @@ namespace TimetableApp.ViewModels
                     bool otherModified = false;
                     foreach (var kvp in EditingTeacher.SubjectClassMap)
                     {
-                        int sId = kvp.Key;
+                        int subjectId = kvp.Key;
                         var classes = kvp.Value;
 
-                        if (other.SubjectClassMap != null && other.SubjectClassMap.TryGetValue(sId, out var otherClasses))
+                        if (other.SubjectClassMap != null && other.SubjectClassMap.TryGetValue(subjectId, out var otherClasses))
                         {
                             var overlapping = otherClasses.Where(c => classes.Any(x => string.Equals(x, c, StringComparison.OrdinalIgnoreCase))).ToList();
                             if (overlapping.Any())
