@@ -560,10 +560,9 @@ namespace TimetableApp.Services
                         int targetDay = pIdx < patternDays.Count ? patternDays[pIdx] : pIdx % 5;
                         int assignedDay = -1;
 
-                        int weeklyClassTotalForSubj = periods;
                         // The daily limit depends only on the class's weekly total for the
                         // subject: 6 or more allows two a day, fewer allows one.
-                        int maxDailyForSubj = (weeklyClassTotalForSubj >= 6) ? 2 : 1;
+                        int maxDailyForSubj = (periods >= 6) ? 2 : 1;
 
                         // Check if target day allows this class group and teacher load on this day
                         int currentClassSubjDayCount = classSubjDayCount.GetValueOrDefault((subjId, targetDay), 0);
@@ -965,7 +964,7 @@ namespace TimetableApp.Services
                         // the search that follows.
                         if (usedPeriods[i] != null)
                         {
-                            usedPeriods[i]!.AssignedPeriod = i + 1;
+                            usedPeriods[i].AssignedPeriod = i + 1;
                         }
                     }
                 }
@@ -1617,15 +1616,15 @@ namespace TimetableApp.Services
                     foreach (var l in classLock)
                     {
                         if (l.AssignedPeriod == lockedPeriod) continue;
-                        int lPrevP = l.AssignedPeriod;
+                        int previousPeriod = l.AssignedPeriod;
 
-                        lockedLesson.AssignedPeriod = lPrevP;
+                        lockedLesson.AssignedPeriod = previousPeriod;
                         l.AssignedPeriod = lockedPeriod;
 
                         int newScore = CountDayConflicts(dayLessons);
 
                         lockedLesson.AssignedPeriod = lockedPeriod;
-                        l.AssignedPeriod = lPrevP;
+                        l.AssignedPeriod = previousPeriod;
 
                         if (newScore < bestScore)
                         {
@@ -1739,8 +1738,8 @@ namespace TimetableApp.Services
                 int totalPeriods = teacherEntries.Count;
 
                 // Group lessons by class to see how many sections taught, and how many hours each class-subject
-                var classGroups = teacherEntries.Select(e => e.ClassSectionId).Distinct().ToList();
-                int numClasses = classGroups.Count;
+                var classIds = teacherEntries.Select(e => e.ClassSectionId).Distinct().ToList();
+                int numClasses = classIds.Count;
                 // Integer average of periods per class, rounded down: 20 periods over 3 classes
                 // gives 6.
                 int hoursPerClass = numClasses > 0 ? totalPeriods / numClasses : 0;
