@@ -243,11 +243,11 @@ namespace TimetableApp.Data
 
             using var checkCmd = new SqliteCommand("SELECT COUNT(*) FROM Subjects", connection);
             var count = Convert.ToInt32(await checkCmd.ExecuteScalarAsync());
-            // Thirteen or more rows counts as already seeded. Below that, every subject row is
-            // deleted, including any added through SaveSubjectAsync, and the curriculum list is
-            // written fresh with new Ids. Entries and teacher SubjectIds that point at the deleted
-            // Ids are not changed here.
-            if (count >= 13) return;
+            // At least as many rows as the curriculum has subjects, thirteen, counts as already
+            // seeded. Below that, every subject row is deleted, including any added through
+            // SaveSubjectAsync, and the curriculum list is written fresh with new Ids. Entries and
+            // teacher SubjectIds that point at the deleted Ids are not changed here.
+            if (count >= Models.SubjectTypes.CurriculumDefinitions.Count) return;
 
             // Ensure exact total subject configuration is rewritten
             using var delCmd = new SqliteCommand("DELETE FROM Subjects", connection);
