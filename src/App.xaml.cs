@@ -33,7 +33,7 @@ namespace TimetableApp
             // Each mode matches either an exact entry in the startup arguments or any raw process
             // argument containing the key text, so an argument such as --test-licensing-full also
             // selects it.
-            if (System.Linq.Enumerable.Contains(e.Args, "--test-licensing") || System.Linq.Enumerable.Any(Environment.GetCommandLineArgs(), a => a.Contains("test-licensing")))
+            if (e.Args.Contains("--test-licensing") || Environment.GetCommandLineArgs().Any(a => a.Contains("test-licensing")))
             {
                 try
                 {
@@ -143,7 +143,7 @@ namespace TimetableApp
                 }
             }
 
-            if (System.Linq.Enumerable.Contains(e.Args, "--test-ui") || System.Linq.Enumerable.Any(Environment.GetCommandLineArgs(), a => a.Contains("test-ui")))
+            if (e.Args.Contains("--test-ui") || Environment.GetCommandLineArgs().Any(a => a.Contains("test-ui")))
             {
                 try
                 {
@@ -163,7 +163,7 @@ namespace TimetableApp
                 return;
             }
 
-            if (System.Linq.Enumerable.Contains(e.Args, "--capture-screenshots") || System.Linq.Enumerable.Any(Environment.GetCommandLineArgs(), a => a.Contains("capture-screenshots")))
+            if (e.Args.Contains("--capture-screenshots") || Environment.GetCommandLineArgs().Any(a => a.Contains("capture-screenshots")))
             {
                 try
                 {
@@ -280,7 +280,7 @@ namespace TimetableApp
                 return;
             }
 
-            if (System.Linq.Enumerable.Contains(e.Args, "--verify-all-fields") || System.Linq.Enumerable.Any(Environment.GetCommandLineArgs(), a => a.Contains("verify-all-fields")))
+            if (e.Args.Contains("--verify-all-fields") || Environment.GetCommandLineArgs().Any(a => a.Contains("verify-all-fields")))
             {
                 // The report goes to two files, one beside the executable and one at a fixed path.
                 // Both are deleted first so each run starts a fresh report rather than appending

@@ -140,15 +140,15 @@ namespace TimetableApp.Models
                 // case-insensitively returns, and a positive RequiredPeriodsPerWeek always wins
                 // over the fallback. Amharic with 0 stored periods in grade 3 gives 5; with 4
                 // stored periods it gives 4. Art and Sport match on Name only.
-                if (System.String.Equals(Name, "Mathematics", System.StringComparison.OrdinalIgnoreCase) || System.String.Equals(ShortName, "Maths", System.StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 ? RequiredPeriodsPerWeek : 6;
-                if (System.String.Equals(Name, "English", System.StringComparison.OrdinalIgnoreCase) || System.String.Equals(ShortName, "Eng", System.StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 ? RequiredPeriodsPerWeek : 6;
-                if (System.String.Equals(Name, "Environmental Science", System.StringComparison.OrdinalIgnoreCase) || System.String.Equals(ShortName, "E/S", System.StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 ? RequiredPeriodsPerWeek : 6;
-                if (System.String.Equals(Name, "Amharic", System.StringComparison.OrdinalIgnoreCase) || System.String.Equals(ShortName, "Amh", System.StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 ? RequiredPeriodsPerWeek : 5;
-                if (System.String.Equals(Name, "Art", System.StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 ? RequiredPeriodsPerWeek : 3;
-                if (System.String.Equals(Name, "Moral/Ethics", System.StringComparison.OrdinalIgnoreCase) || System.String.Equals(ShortName, "Ethic", System.StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 ? RequiredPeriodsPerWeek : 3;
-                if (System.String.Equals(Name, "Afan Oromo", System.StringComparison.OrdinalIgnoreCase) || System.String.Equals(ShortName, "A/O", System.StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 ? RequiredPeriodsPerWeek : 2;
-                if (System.String.Equals(Name, "Computer", System.StringComparison.OrdinalIgnoreCase) || System.String.Equals(ShortName, "Com", System.StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 ? RequiredPeriodsPerWeek : 2;
-                if (System.String.Equals(Name, "Sport", System.StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 ? RequiredPeriodsPerWeek : 2;
+                if (string.Equals(Name, "Mathematics", StringComparison.OrdinalIgnoreCase) || string.Equals(ShortName, "Maths", StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 ? RequiredPeriodsPerWeek : 6;
+                if (string.Equals(Name, "English", StringComparison.OrdinalIgnoreCase) || string.Equals(ShortName, "Eng", StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 ? RequiredPeriodsPerWeek : 6;
+                if (string.Equals(Name, "Environmental Science", StringComparison.OrdinalIgnoreCase) || string.Equals(ShortName, "E/S", StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 ? RequiredPeriodsPerWeek : 6;
+                if (string.Equals(Name, "Amharic", StringComparison.OrdinalIgnoreCase) || string.Equals(ShortName, "Amh", StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 ? RequiredPeriodsPerWeek : 5;
+                if (string.Equals(Name, "Art", StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 ? RequiredPeriodsPerWeek : 3;
+                if (string.Equals(Name, "Moral/Ethics", StringComparison.OrdinalIgnoreCase) || string.Equals(ShortName, "Ethic", StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 ? RequiredPeriodsPerWeek : 3;
+                if (string.Equals(Name, "Afan Oromo", StringComparison.OrdinalIgnoreCase) || string.Equals(ShortName, "A/O", StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 ? RequiredPeriodsPerWeek : 2;
+                if (string.Equals(Name, "Computer", StringComparison.OrdinalIgnoreCase) || string.Equals(ShortName, "Com", StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 ? RequiredPeriodsPerWeek : 2;
+                if (string.Equals(Name, "Sport", StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 ? RequiredPeriodsPerWeek : 2;
                 
                 // Any other subject falls back to 2 when no positive count is set.
                 return RequiredPeriodsPerWeek > 0 ? RequiredPeriodsPerWeek : 2;
@@ -156,23 +156,23 @@ namespace TimetableApp.Models
             else
             {
                 // Grade 7 and 8 overrides
-                if (System.String.Equals(Name, "Mathematics", System.StringComparison.OrdinalIgnoreCase) || System.String.Equals(ShortName, "Maths", System.StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 && RequiredPeriodsPerWeek != 6 ? RequiredPeriodsPerWeek : 5;
+                if (string.Equals(Name, "Mathematics", StringComparison.OrdinalIgnoreCase) || string.Equals(ShortName, "Maths", StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 && RequiredPeriodsPerWeek != 6 ? RequiredPeriodsPerWeek : 5;
                 // Every grade outside 1 to 6 reaches this branch, including 0 or 9 to 12 when the
                 // subject applies to them. For Mathematics, English, Amharic, Afan Oromo and Art,
                 // a stored count equal to the grade 1–6 fallback is also replaced. Mathematics
                 // stored as 6 gives 5, stored as 4 gives 4, and stored as 0 gives 5.
-                if (System.String.Equals(Name, "English", System.StringComparison.OrdinalIgnoreCase) || System.String.Equals(ShortName, "Eng", System.StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 && RequiredPeriodsPerWeek != 6 ? RequiredPeriodsPerWeek : 5;
-                if (System.String.Equals(Name, "Amharic", System.StringComparison.OrdinalIgnoreCase) || System.String.Equals(ShortName, "Amh", System.StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 && RequiredPeriodsPerWeek != 5 ? RequiredPeriodsPerWeek : 4;
-                if (System.String.Equals(Name, "Afan Oromo", System.StringComparison.OrdinalIgnoreCase) || System.String.Equals(ShortName, "A/O", System.StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 && RequiredPeriodsPerWeek != 2 ? RequiredPeriodsPerWeek : 3;
-                if (System.String.Equals(Name, "Art", System.StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 && RequiredPeriodsPerWeek != 3 ? RequiredPeriodsPerWeek : 1;
+                if (string.Equals(Name, "English", StringComparison.OrdinalIgnoreCase) || string.Equals(ShortName, "Eng", StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 && RequiredPeriodsPerWeek != 6 ? RequiredPeriodsPerWeek : 5;
+                if (string.Equals(Name, "Amharic", StringComparison.OrdinalIgnoreCase) || string.Equals(ShortName, "Amh", StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 && RequiredPeriodsPerWeek != 5 ? RequiredPeriodsPerWeek : 4;
+                if (string.Equals(Name, "Afan Oromo", StringComparison.OrdinalIgnoreCase) || string.Equals(ShortName, "A/O", StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 && RequiredPeriodsPerWeek != 2 ? RequiredPeriodsPerWeek : 3;
+                if (string.Equals(Name, "Art", StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 && RequiredPeriodsPerWeek != 3 ? RequiredPeriodsPerWeek : 1;
                 // From here on, only a count of zero or less triggers the fallback, and any
                 // positive stored count is returned as it is.
-                if (System.String.Equals(Name, "General Science", System.StringComparison.OrdinalIgnoreCase) || System.String.Equals(ShortName, "G/S", System.StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 ? RequiredPeriodsPerWeek : 5;
-                if (System.String.Equals(Name, "Social Studies", System.StringComparison.OrdinalIgnoreCase) || System.String.Equals(ShortName, "S/studies", System.StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 ? RequiredPeriodsPerWeek : 3;
-                if (System.String.Equals(Name, "Civics", System.StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 ? RequiredPeriodsPerWeek : 3;
-                if (System.String.Equals(Name, "TVT", System.StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 ? RequiredPeriodsPerWeek : 2;
-                if (System.String.Equals(Name, "Computer", System.StringComparison.OrdinalIgnoreCase) || System.String.Equals(ShortName, "Com", System.StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 ? RequiredPeriodsPerWeek : 2;
-                if (System.String.Equals(Name, "Sport", System.StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 ? RequiredPeriodsPerWeek : 2;
+                if (string.Equals(Name, "General Science", StringComparison.OrdinalIgnoreCase) || string.Equals(ShortName, "G/S", StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 ? RequiredPeriodsPerWeek : 5;
+                if (string.Equals(Name, "Social Studies", StringComparison.OrdinalIgnoreCase) || string.Equals(ShortName, "S/studies", StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 ? RequiredPeriodsPerWeek : 3;
+                if (string.Equals(Name, "Civics", StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 ? RequiredPeriodsPerWeek : 3;
+                if (string.Equals(Name, "TVT", StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 ? RequiredPeriodsPerWeek : 2;
+                if (string.Equals(Name, "Computer", StringComparison.OrdinalIgnoreCase) || string.Equals(ShortName, "Com", StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 ? RequiredPeriodsPerWeek : 2;
+                if (string.Equals(Name, "Sport", StringComparison.OrdinalIgnoreCase)) return RequiredPeriodsPerWeek > 0 ? RequiredPeriodsPerWeek : 2;
                 
                 return RequiredPeriodsPerWeek > 0 ? RequiredPeriodsPerWeek : 2;
             }
