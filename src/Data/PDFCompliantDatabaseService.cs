@@ -243,7 +243,7 @@ namespace TimetableApp.Data
 
             using var checkCmd = new SqliteCommand("SELECT COUNT(*) FROM Subjects", connection);
             var count = Convert.ToInt32(await checkCmd.ExecuteScalarAsync());
-            // At least as many rows as the curriculum has subjects, thirteen, counts as already
+            // A row for each of the curriculum's thirteen subjects, or more, counts as already
             // seeded. Below that, every subject row is deleted, including any added through
             // SaveSubjectAsync, and the curriculum list is written fresh with new Ids. Entries and
             // teacher SubjectIds that point at the deleted Ids are not changed here.
